@@ -84,6 +84,12 @@ internal static class Native
     [DllImport("user32.dll")]
     public static extern nint GetAncestor(nint h, uint flags);
 
+    /// <summary>GetAncestor's flag for the root window, by walking the chain of parents.</summary>
+    public const uint GA_ROOT = 2;
+
+    /// <summary>The idObject of a window event about the window itself, not a part of it.</summary>
+    public const int OBJID_WINDOW = 0;
+
     /// <summary>
     /// Grant the foreground right to another process, which SetForegroundWindow refuses
     /// for a process that is not in the foreground.
