@@ -28,7 +28,7 @@ public sealed class LicenseState(string stateDirectory)
             return new Access.Licensed(payload);
         if (EvaluationStart() is not { } start)
             return new Access.NotStarted();
-        var remaining = start + PreviewLength - MeasuringTime(DateTimeOffset.UtcNow)!.Value;
+        var remaining = start + PreviewLength - Measure(DateTimeOffset.UtcNow, start);
         return remaining > TimeSpan.Zero ? new Access.Evaluating(remaining) : new Access.Expired();
     }
 
@@ -59,10 +59,12 @@ public sealed class LicenseState(string stateDirectory)
     /// time already measured or heard from the server, so turning the clock back gives no
     /// time back. Null while no preview has started.
     /// </summary>
-    public DateTimeOffset? MeasuringTime(DateTimeOffset now)
+    public DateTimeOffset? MeasuringTime(DateTimeOffset now) =>
+        EvaluationStart() is { } start ? Measure(now, start) : null;
+
+    /// <summary>MeasuringTime, with the preview's start already read.</summary>
+    private DateTimeOffset Measure(DateTimeOffset now, DateTimeOffset start)
     {
-        if (EvaluationStart() is not { } start)
-            return null;
         var latest = ReadTime(ClockFile);
         var measured = new[] { now, start, latest ?? now }.Max();
         if (measured != latest)
