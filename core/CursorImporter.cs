@@ -86,7 +86,8 @@ public static class CursorImporter
         }
     }
 
-    private static SqliteConnection Open(string file, SqliteOpenMode mode)
+    /// <summary>An open connection to one of Cursor's databases, kept out of the pool so no file stays open.</summary>
+    internal static SqliteConnection Open(string file, SqliteOpenMode mode)
     {
         var connection = new SqliteConnection(new SqliteConnectionStringBuilder
         {

@@ -16,13 +16,7 @@ public static class CursorSignIn
         try
         {
             // Read-only, so a running Cursor isn't disturbed.
-            using var connection = new SqliteConnection(new SqliteConnectionStringBuilder
-            {
-                DataSource = database,
-                Mode = SqliteOpenMode.ReadOnly,
-                Pooling = false,
-            }.ToString());
-            connection.Open();
+            using var connection = CursorImporter.Open(database, SqliteOpenMode.ReadOnly);
             using var command = connection.CreateCommand();
             command.CommandText = "SELECT value FROM ItemTable WHERE key = $key";
             command.Parameters.AddWithValue("$key", TokenKey);
