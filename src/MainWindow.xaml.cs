@@ -436,7 +436,7 @@ public partial class MainWindow : Window
             // A failed copy removes the half-filled profile folder; a folder that can't be removed
             // is left behind.
             try { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
-            catch (IOException) { /* best effort */ }
+            catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) { /* best effort */ }
             return false;
         }
         finally
