@@ -2,17 +2,9 @@ using System.Threading.Tasks;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
-using System.Timers;
-using System.Windows;
-using System.Windows.Interop;
 using SessionsPro.Core;
-using Microsoft.Win32.SafeHandles;
-using ContextMenu = System.Windows.Controls.ContextMenu;
-using MenuItem = System.Windows.Controls.MenuItem;
-using UserControl = System.Windows.Controls.UserControl;
 
 namespace SessionsPro.App
 {

@@ -1,47 +1,12 @@
-using System.Threading.Tasks;
-using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.IO.Pipes;
-using System.Linq;
 using System.Runtime.InteropServices;
-using System.Timers;
 using System.Windows;
-using System.Windows.Input;
-using System.Windows.Interop;
-using System.Windows.Media.Imaging;
-using System.Windows.Threading;
 using SessionsPro.Core;
 using Drawing = System.Drawing;
-using Drawing2D = System.Drawing.Drawing2D;
-using Forms = System.Windows.Forms;
 using Imaging = System.Windows.Media.Imaging;
-using Input = System.Windows.Input;
 using Interop = System.Windows.Interop;
 using Media = System.Windows.Media;
-using Task = System.Threading.Tasks.Task;
-using Text = System.Text;
-using Threading = System.Threading;
-using Timers = System.Timers;
-using WinFormsButton = System.Windows.Controls.Button;
-using WinFormsBrushes = System.Windows.Media.Brushes;
-using WinFormsColor = System.Drawing.Color;
-using WinFormsContextMenu = System.Windows.Controls.ContextMenu;
-using WinFormsStyle = System.Drawing.FontStyle;
-using WpfApplication = System.Windows.Application;
-using WpfColor = System.Windows.Media.Color;
-using WpfKey = System.Windows.Input.Key;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfMessageBoxButton = System.Windows.MessageBoxButton;
-using WpfMessageBoxImage = System.Windows.MessageBoxImage;
-using WpfPoint = System.Windows.Point;
-using WpfUserControl = System.Windows.Controls.UserControl;
-using WpfVerticalAlignment = System.Windows.VerticalAlignment;
-using WpfWindow = System.Windows.Window;
-using DispatcherTimer = System.Windows.Threading.DispatcherTimer;
-using MenuItem = System.Windows.Controls.MenuItem;
-using TextBox = System.Windows.Controls.TextBox;
 
 namespace SessionsPro.App
 {
@@ -68,7 +33,7 @@ namespace SessionsPro.App
             using (var brush = new SolidBrush(ColorOf(profile.Color)))
                 g.FillEllipse(brush, 0, 0, size - 1, size - 1);
             // Letter height is half the badge in pixels: 16 px on a 32 px badge.
-            using var font = new Font("Segoe UI", size * 0.50f, WinFormsStyle.Bold, GraphicsUnit.Pixel);
+            using var font = new Font("Segoe UI", size * 0.50f, Drawing.FontStyle.Bold, GraphicsUnit.Pixel);
             using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
             // The text box starts 3 % lower, about 1 px on a 32 px badge.
             g.DrawString(profile.Letter, font, Drawing.Brushes.White, new RectangleF(0, size * 0.03f, size, size), format);
