@@ -126,7 +126,7 @@ static class CursorWindows
         {
             var windows = TopLevelWindows(pid);
             foreach (var hwnd in windows)
-                Native.PostMessage(hwnd, 0x0010, nint.Zero, nint.Zero);   // WM_CLOSE
+                Native.PostMessage(hwnd, Native.WM_CLOSE, nint.Zero, nint.Zero);
 
             // Cursor's own quit needs time beyond its windows closing.  Once every
             // window is gone, leave a grace period for that trailing work, then

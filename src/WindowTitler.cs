@@ -11,8 +11,6 @@ namespace SessionsPro.App;
 /// </summary>
 sealed class WindowTitler : IDisposable
 {
-    const uint EVENT_OBJECT_SHOW = 0x8002;
-
     readonly AppServices _services;
     readonly List<nint> _hooks = [];
     Dictionary<uint, Profile> _byPid = [];     // live Cursor process → profile
@@ -38,7 +36,7 @@ sealed class WindowTitler : IDisposable
 
     public void Start()
     {
-        _hooks.Add(Native.SetWinEventHook(EVENT_OBJECT_SHOW, EVENT_OBJECT_SHOW,
+        _hooks.Add(Native.SetWinEventHook(Native.EVENT_OBJECT_SHOW, Native.EVENT_OBJECT_SHOW,
             nint.Zero, _proc, 0, 0, Native.WINEVENT_OUTOFCONTEXT | Native.WINEVENT_SKIPOWNPROCESS));
         _hooks.Add(Native.SetWinEventHook(Native.EVENT_OBJECT_NAMECHANGE, Native.EVENT_OBJECT_NAMECHANGE,
             nint.Zero, _proc, 0, 0, Native.WINEVENT_OUTOFCONTEXT | Native.WINEVENT_SKIPOWNPROCESS));
