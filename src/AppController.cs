@@ -33,7 +33,7 @@ sealed class AppController : IDisposable
     public void Start(string[] args)
     {
         // Arguments containing "key=" are left out so an activation key never reaches the log.
-        Log.Write($"start {Services.AppVersion} args=[{string.Join(" ", args.Where(isn => !isn.Contains("key=", StringComparison.OrdinalIgnoreCase)))}]");
+        Log.Write($"start {Services.AppVersion} args=[{string.Join(" ", args.Where(arg => !arg.Contains("key=", StringComparison.OrdinalIgnoreCase)))}]");
         _tray = new TrayIcon(this);
         // Subscriptions go before the Start calls below so no event raised during startup is
         // missed.

@@ -6,7 +6,7 @@ namespace SessionsPro.App;
 /// </summary>
 internal static class Log
 {
-    private static readonly string File_ = Path.Combine(
+    private static readonly string LogFile = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "SessionsProForCursor", "logs", "app.log");
     private static readonly object Gate = new();
@@ -17,14 +17,14 @@ internal static class Log
         {
             lock (Gate)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(File_)!);
-                var info = new FileInfo(File_);
+                Directory.CreateDirectory(Path.GetDirectoryName(LogFile)!);
+                var info = new FileInfo(LogFile);
                 // Past about 1 MB the log is rotated to .1, keeping at most about 2 MB on disk.
                 if (info.Exists && info.Length > 1_000_000)
-                    File.Move(File_, File_ + ".1", overwrite: true); // Keep one previous log.
+                    File.Move(LogFile, LogFile + ".1", overwrite: true); // Keep one previous log.
                 // Local time is used for readability; entries around a daylight-saving change may
                 // look out of order.
-                File.AppendAllText(File_, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}");
+                File.AppendAllText(LogFile, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}");
             }
         }
         catch (IOException) { }

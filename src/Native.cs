@@ -38,7 +38,7 @@ internal static class Native
     public const uint WM_CLOSE = 0x0010;
 
     #endregion
-    #region Win32Proxy
+    #region Window events and control
 
     /// <summary>
     /// Runs the event callback in our own process.
