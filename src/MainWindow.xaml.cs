@@ -323,7 +323,7 @@ public partial class MainWindow : Window
             .FirstOrDefault(c => !used.Contains(c), ProfileColor.Purple);
     }
 
-    private void ProfilesList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void ProfilesList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_refreshing || ProfilesList.SelectedItem is not Row row) return;
         _selectedId = row.Profile.Id;

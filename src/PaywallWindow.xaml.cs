@@ -16,7 +16,7 @@ namespace SessionsPro.App
             InitializeComponent();
             PriceText.Text = "$15";
             BuyButton.Content = "Buy for $15";
-            AddComputersButton.Content = $"Add {SessionsPro.Core.LicenseClient.DeviceLimitExtension} more computers ({SessionsPro.Core.LicenseClient.DevicePackPriceLabel})";
+            AddComputersButton.Content = $"Add {LicenseClient.DeviceLimitExtension} more computers ({LicenseClient.DevicePackPriceLabel})";
             _app.License.Changed += Refresh;
             // Unsubscribing lets the closed window be collected and stops Refresh running against
             // it.
@@ -41,7 +41,7 @@ namespace SessionsPro.App
             var max = l.DeviceLimitMax ?? l.DeviceLimitDevices.Count;
             // When the server sent no maximum, the number of listed devices stands in, e.g. 3 rows
             // gives "all 3".
-            DevicesHeadline.Text = $"This license is already used on all {max} of its computers. Deactivate one, or add {SessionsPro.Core.LicenseClient.DeviceLimitExtension} more, to use it here:";
+            DevicesHeadline.Text = $"This license is already used on all {max} of its computers. Deactivate one, or add {LicenseClient.DeviceLimitExtension} more, to use it here:";
             PackPendingText.Visibility = l.DevicePackPending ? Visibility.Visible : Visibility.Collapsed;
             // Recreating every row restarts any scrolling and resets focus inside the list, so only do
             // it when the list itself has changed.
@@ -51,7 +51,7 @@ namespace SessionsPro.App
                 _devicesSignature = signature;
                 // LastSeen is Unix seconds, shown as the local calendar day.
                 DevicesList.ItemsSource = l.DeviceLimitDevices
-                    .Select(d => new DeviceRow(d, d.Name, "Last used " + System.DateTimeOffset.FromUnixTimeSeconds(d.LastSeen).LocalDateTime.ToString("d MMM yyyy")))
+                    .Select(d => new DeviceRow(d, d.Name, "Last used " + DateTimeOffset.FromUnixTimeSeconds(d.LastSeen).LocalDateTime.ToString("d MMM yyyy")))
                     .ToList();
             }
             // Minutes come from TotalMinutes, so the count can pass 59: 1 h 15 min 9 s shows

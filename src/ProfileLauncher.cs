@@ -14,7 +14,7 @@ namespace SessionsPro.App
 
         public void Open(Profile profile)
         {
-            var cursor = _services.Cursor ?? throw new System.InvalidOperationException(
+            var cursor = _services.Cursor ?? throw new InvalidOperationException(
                 "Cursor isn’t installed on this PC. Your accounts open once it is.");
             // Already open: bring that window to the front instead of starting a second one.
             if (CursorWindows.BringToFront(profile))
